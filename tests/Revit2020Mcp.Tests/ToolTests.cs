@@ -109,8 +109,9 @@ namespace Revit2020Mcp.Tests
             Assert.Equal(5000m, wall["length_mm"]);
             Assert.Equal(2500, wall["height_mm"]);
             Assert.Equal(wall["id"], f.Call("create_wall", input)["id"]);
-            Assert.Null(f.Call("find_elements", new { document = token, category = "walls", after_id = wall["id"] - 1 })["next_after_id"]);
-            Assert.Equal(1, f.Call("find_elements", new { document = token, category = "walls", after_id = wall["id"] - 1 })["elements"].Length);
+            dynamic walls = f.Call("find_elements", new { document = token, category = "walls", after_id = wall["id"] - 1 });
+            Assert.Null(walls["next_after_id"]);
+            Assert.Equal(1, walls["elements"].Length);
             Assert.Equal("Request ID already used with different geometry.",
                 f.Fails("create_wall", new { input.document, input.level_id, input.type_id, input.start, end = new[] { 4000, 0 }, input.height_mm, input.request_id }));
             Assert.Equal("Invalid request_id.",
