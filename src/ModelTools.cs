@@ -451,8 +451,8 @@ namespace Revit2020Mcp
                     var changed = new Dictionary<string, object>(input);
                     changed["height_mm"] = 3200;
                     bool conflict = false;
-                    bool removed = false;
-                    bool restored = false;
+                    bool copyRejected = false;
+                    bool deletedRejected = false;
                     try { CreateWall(d, changed); }
                     catch (InvalidOperationException e) { conflict = e.Message.Contains("different geometry"); }
 
@@ -476,7 +476,7 @@ namespace Revit2020Mcp
                         // Both the marker message and the copy message contain "original wall was
                         // removed", so element iteration order does not affect this check.
                         try { CreateWall(d, input); }
-                        catch (InvalidOperationException e) { removed = e.Message.Contains("original wall was removed"); }
+                        catch (InvalidOperationException e) { copyRejected = e.Message.Contains("original wall was removed"); }
                         using (Transaction t = new Transaction(d, "Remove remaining copies"))
                         {
                             if (t.Start() != TransactionStatus.Started)
@@ -488,7 +488,7 @@ namespace Revit2020Mcp
                         // With the copies gone, only the marker remains, and the retry must still
                         // be refused.
                         try { CreateWall(d, input); }
-                        catch (InvalidOperationException e) { restored = e.Message.Contains("original wall was removed"); }
+                        catch (InvalidOperationException e) { deletedRejected = e.Message.Contains("original wall was removed"); }
                         if (copy.RollBack() != TransactionStatus.RolledBack)
                             throw new InvalidOperationException("Copy test rollback failed.");
                     }
@@ -501,16 +501,16 @@ namespace Revit2020Mcp
                         throw new InvalidOperationException("Temporary verification rollback failed.");
                     bool rolledBack = d.GetElement(id) == null;
                     if (length != 4000 || height != 3000 || !reused || !conflict ||
-                        !removed || !restored || !rolledBack)
+                        !copyRejected || !deletedRejected || !rolledBack)
                         throw new InvalidOperationException("Wall verification failed.");
                     return new
                     {
                         length_mm = length,
                         height_mm = height,
                         retry_same_id = reused,
-                        copy_rejected = removed,
+                        copy_rejected = copyRejected,
                         conflict_rejected = conflict,
-                        deleted_rejected = restored,
+                        deleted_rejected = deletedRejected,
                         rolled_back = rolledBack
                     };
                 }
