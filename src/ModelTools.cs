@@ -83,8 +83,7 @@ namespace Revit2020Mcp
             // Handled before the document check because it needs no active model or token.
             if (request.name == "create_spiral_stair_project")
             {
-                var roll = new RollBackOnError();
-                return SpiralStair.CreateProject(app, (string)args["file_stem"], roll);
+                return SpiralStair.CreateProject(app, (string)args["file_stem"], new RollBackOnError());
             }
 
             // Reachable without a token; this is where clients obtain one.
@@ -440,9 +439,8 @@ namespace Revit2020Mcp
                 {
                     if (group.Start() != TransactionStatus.Started)
                         throw new InvalidOperationException("Temporary verification could not start.");
-                    Wall w = CreateWall(d, input);
-                    ElementId id = w.Id;
-                    var wall = (Wall)d.GetElement(id);
+                    Wall wall = CreateWall(d, input);
+                    ElementId id = wall.Id;
                     double length = Mm(((LocationCurve)wall.Location).Curve.Length);
                     double height = Mm(wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble());
                     // The same input must return the same wall, not a second one.
@@ -467,7 +465,7 @@ namespace Revit2020Mcp
                                 throw new InvalidOperationException("Temporary copy transaction failed to start.");
                             // The copy and the deletion happen in one transaction, leaving only a
                             // copy that carries the original's request record.
-                            copiedWalls = Autodesk.Revit.DB.ElementTransformUtils.CopyElement(
+                            copiedWalls = ElementTransformUtils.CopyElement(
                                 d, id, new XYZ(0, 20, 0));
                             d.Delete(id);
                             if (t.Commit() != TransactionStatus.Committed)
