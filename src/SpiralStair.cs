@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
@@ -152,14 +153,14 @@ namespace Revit2020Mcp
         /// duplicate paths are skipped. The first one that contains both a stairs type and a
         /// railing type wins.
         /// </summary>
-        private static Document NewProject(Autodesk.Revit.ApplicationServices.Application app)
+        private static Document NewProject(Application app)
         {
             var commonTemplates = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.CommonApplicationData),
                 "Autodesk", "RVT 2020", "Templates");
             string language;
             var templates = new List<string>();
-            if (app.Language == Autodesk.Revit.ApplicationServices.LanguageType.Chinese_Simplified)
+            if (app.Language == LanguageType.Chinese_Simplified)
                 templates.Add(Path.Combine(commonTemplates, "China", "DefaultCHSCHS.rte"));
             if (TemplateLanguages.TryGetValue(app.Language, out language))
                 templates.Add(Path.Combine(commonTemplates, "Generic", "Default_M_" + language + ".rte"));
@@ -298,23 +299,23 @@ namespace Revit2020Mcp
         /// <summary>
         /// Maps the UI language to the code used in metric template file names.
         /// </summary>
-        private static readonly Dictionary<Autodesk.Revit.ApplicationServices.LanguageType, string>
-            TemplateLanguages = new Dictionary<Autodesk.Revit.ApplicationServices.LanguageType, string>
+        private static readonly Dictionary<LanguageType, string>
+            TemplateLanguages = new Dictionary<LanguageType, string>
         {
-            { Autodesk.Revit.ApplicationServices.LanguageType.Chinese_Simplified, "CHS" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Chinese_Traditional, "CHT" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.English_USA, "ENU" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.English_GB, "ENG" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Czech, "CSY" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.German, "DEU" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Spanish, "ESP" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.French, "FRA" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Italian, "ITA" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Japanese, "JPN" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Korean, "KOR" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Polish, "PLK" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Brazilian_Portuguese, "PTB" },
-            { Autodesk.Revit.ApplicationServices.LanguageType.Russian, "RUS" }
+            { LanguageType.Chinese_Simplified, "CHS" },
+            { LanguageType.Chinese_Traditional, "CHT" },
+            { LanguageType.English_USA, "ENU" },
+            { LanguageType.English_GB, "ENG" },
+            { LanguageType.Czech, "CSY" },
+            { LanguageType.German, "DEU" },
+            { LanguageType.Spanish, "ESP" },
+            { LanguageType.French, "FRA" },
+            { LanguageType.Italian, "ITA" },
+            { LanguageType.Japanese, "JPN" },
+            { LanguageType.Korean, "KOR" },
+            { LanguageType.Polish, "PLK" },
+            { LanguageType.Brazilian_Portuguese, "PTB" },
+            { LanguageType.Russian, "RUS" }
         };
     }
 }
